@@ -139,15 +139,15 @@ namespace MapWork
 			System.Text.Encoding ue = System.Text.Encoding.Unicode;
             if (buffer[0] == 0xFB && buffer[1] == 0xFF && buffer[2] == 0xFF && buffer[3] == 0xFF)
 			{
-				Count = (uint)(buffer[4] | buffer[5] << 8 | buffer[6] << 16 | buffer[7] << 24);
-				if (Count == 0)
+				uint StatedCount = (uint)(buffer[4] | buffer[5] << 8 | buffer[6] << 16 | buffer[7] << 24);
+				if (StatedCount == 0)
 				{
 					return 2;
 				}
                 try
                 {
                     uint i = 8;
-                    for (uint j = 0; j < Count; j++)
+                    for (uint j = 0; j < StatedCount; j++)
                     {
                         Record current = new Record();
                         current.VirtualNumber = BitConverter.ToUInt64(buffer, (int)i);
