@@ -117,7 +117,7 @@ namespace MapWork
 					// Moves to the next record by skipping the header and the comment bytes.
 					Record_idx += 30u + Item.CommentLength * 2u;
 				}
-				FileStream fs = new FileStream(FileName, FileMode.OpenOrCreate, FileAccess.Write);
+				FileStream fs = new FileStream(FileName, FileMode.Create, FileAccess.Write);
 				fs.Write(buffer, 0, buffer.Length);
 				fs.Close();
             }
