@@ -33,7 +33,7 @@ namespace MapWork
 		}
 
         uint Count = 0;
-		uint VirtualCount = 0;
+		UInt64 VirtualCount = 0;
         List<Record> RecordsList = new List<Record>();
         public uint PartitionStartSector = 0; //для выравнивания блоков по границам кластеров
         public bool AlignFromPartitionStart = false; //выравнивать от начала: true, от начала всего диска: false
@@ -207,7 +207,7 @@ namespace MapWork
 						/* pad the size to next cluster boundary, */
 						currentRecord.Size += (ClusterSize - tail);
 					currentRecord.VirtualNumber = VirtualCount;
-					VirtualCount += (uint)currentRecord.Size;
+					VirtualCount += currentRecord.Size;
 				}
 			}
 			else
@@ -226,7 +226,7 @@ namespace MapWork
 		{
             Record.CommentLength = (UInt16)Record.Comment.Length;
             Record.VirtualNumber = VirtualCount;
-			VirtualCount += (uint)Record.Size;
+			VirtualCount += Record.Size;
             RecordsList.Add(Record);
             Count++;
         }
