@@ -181,9 +181,9 @@ namespace MapWork
         /// </summary>
         public void AlignChains(UInt16 ClusterSize)
         {
-			VirtualCount = 0;
             if (AlignFromPartitionStart == true)
 			{
+				VirtualCount = 0;
                 foreach (Record currentRecord in RecordsList)
 				{
                     uint shift = 0;
