@@ -44,10 +44,12 @@ namespace MapWork
 
 		public MAPFile(String FileName)
 		{
-            FileStream fs = new FileStream(FileName, FileMode.Open, FileAccess.ReadWrite);
-			Byte[] buffer = new Byte[fs.Length];
-			fs.Read(buffer,0,buffer.Length);
-			fs.Close();
+			Byte[] buffer;
+			using (FileStream fs = new FileStream(FileName, FileMode.Open, FileAccess.ReadWrite))
+			{
+				buffer = new Byte[fs.Length];
+				fs.Read(buffer,0,buffer.Length);
+			}
 			ParseMAP(ref buffer);
 		}
 
@@ -117,9 +119,10 @@ namespace MapWork
 					// Moves to the next record by skipping the header and the comment bytes.
 					Record_idx += 30u + Item.CommentLength * 2u;
 				}
-				FileStream fs = new FileStream(FileName, FileMode.Create, FileAccess.Write);
-				fs.Write(buffer, 0, buffer.Length);
-				fs.Close();
+				using (FileStream fs = new FileStream(FileName, FileMode.Create, FileAccess.Write))
+				{
+					fs.Write(buffer, 0, buffer.Length);
+				}
             }
             catch (Exception ex)
             {
